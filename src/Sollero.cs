@@ -91,9 +91,9 @@ internal static class Product
         // TargetOf returns null when the link cannot be read, and the check below deletes such a
         // link too.
         string target = Shortcut.TargetOf(path);
-        // This prefix has no trailing separator, so a target in a sibling folder that starts with
-        // the same name also counts as ours.
-        if (target == null || target.StartsWith(InstallDir, StringComparison.OrdinalIgnoreCase)) File.Delete(path);
+        // The trailing separator stops a target in a sibling folder that starts with the same name
+        // from counting as ours.
+        if (target == null || target.StartsWith(InstallDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) File.Delete(path);
     }
 }
 
