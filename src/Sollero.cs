@@ -258,8 +258,6 @@ internal static class Installer
 
 internal static class Program
 {
-    static Action<double> set;
-
     [STAThread]
     static int Main(string[] args)
     {
