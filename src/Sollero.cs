@@ -63,7 +63,7 @@ internal static class Product
         if (running.Count == 0) return true;
 
         if (!silent) {
-            DialogResult answer = System.Windows.Forms.MessageBox.Show(
+            DialogResult answer = MessageBox.Show(
                 Name + " is open. Close it to " + action + "?",
                 Name, MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
             if (answer != DialogResult.OK) return false;
@@ -249,7 +249,7 @@ internal static class Installer
     public static void Launch()
     {
         string exe = Path.Combine(Product.InstallDir, Product.Exe);
-        Process.Start(new System.Diagnostics.ProcessStartInfo(exe) {
+        Process.Start(new ProcessStartInfo(exe) {
             WorkingDirectory = Product.InstallDir,
             UseShellExecute = true,
         });
@@ -262,10 +262,10 @@ internal static class Program
     static int Main(string[] args)
     {
         bool silent = Product.Silent(args);
-        if (!silent) System.Windows.Forms.Application.EnableVisualStyles();
+        if (!silent) Application.EnableVisualStyles();
 
         if (!Installer.HasWebView2()) {
-            if (!silent) System.Windows.Forms.MessageBox.Show(
+            if (!silent) MessageBox.Show(
                 "Sollero needs Microsoft Edge WebView2, which this computer does not have yet. " +
                 "Get the Evergreen Runtime from https://developer.microsoft.com/microsoft-edge/webview2/, " +
                 "then run this setup again.",
@@ -284,7 +284,7 @@ internal static class Program
         catch (Exception error) {
             // A silent run reports the error on stderr and shows no dialog.
             if (silent) { Console.Error.WriteLine(error.Message); return 1; }
-            System.Windows.Forms.MessageBox.Show(
+            MessageBox.Show(
                 "Sollero could not be installed: " + error.Message,
                 Product.Name + " Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;

@@ -9,7 +9,7 @@ internal static class Uninstall
     static int Main(string[] args)
     {
         bool silent = Product.Silent(args);
-        if (!silent) System.Windows.Forms.Application.EnableVisualStyles();
+        if (!silent) Application.EnableVisualStyles();
 
         // Running copies must be closed before their files are deleted. Declining aborts with no
         // change.
@@ -32,7 +32,7 @@ internal static class Uninstall
         catch (Exception error) {
             // A silent run reports the error on stderr and shows no dialog.
             if (silent) { Console.Error.WriteLine(error.Message); return 1; }
-            System.Windows.Forms.MessageBox.Show(
+            MessageBox.Show(
                 "Sollero could not be uninstalled: " + error.Message,
                 Product.Name + " Uninstall", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
